@@ -179,6 +179,7 @@ public static class ShareLinkParser
         if (q >= 0) { query = body[(q + 1)..]; body = body[..q]; }
         // The trailing '/' before the query, as in "host:port/?…", is removed so the port parses.
         body = body.Trim().TrimEnd('/');
+        string userAndHost = body;
 
         string password = "";
         int at = body.LastIndexOf('@');
@@ -214,7 +215,7 @@ public static class ShareLinkParser
 
         var n = new NodeItem
         {
-            Raw = "hysteria2://" + body + (query.Length > 0 ? "?" + query : "") + (hash >= 0 ? "#" + name : ""),
+            Raw = "hysteria2://" + userAndHost + (query.Length > 0 ? "?" + query : "") + (hash >= 0 ? "#" + name : ""),
             Name = name, Address = host, Port = port,
             Protocol = ProtocolKind.Hysteria2,
             Password = password, Network = "quic", Security = "tls",
