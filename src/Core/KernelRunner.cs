@@ -46,9 +46,9 @@ public abstract class KernelRunner
         DataReceivedEventHandler write = (_, e) => { if (e.Data != null) lock (log) log.WriteLine(e.Data); };
         process.OutputDataReceived += write;
         process.ErrorDataReceived += write;
+        process.Start();
         _process = process;
         _log = log;
-        process.Start();
         process.BeginOutputReadLine();
         process.BeginErrorReadLine();
 
