@@ -46,9 +46,9 @@ public abstract class KernelRunner
         DataReceivedEventHandler write = (_, e) => { if (e.Data != null) lock (log) log.WriteLine(e.Data); };
         process.OutputDataReceived += write;
         process.ErrorDataReceived += write;
+        _log = log;
         process.Start();
         _process = process;
-        _log = log;
         process.BeginOutputReadLine();
         process.BeginErrorReadLine();
 
@@ -70,12 +70,15 @@ public abstract class KernelRunner
     /// </summary>
     public void Stop()
     {
-        if (_process == null) return;
-        if (!_process.HasExited) _process.Kill(entireProcessTree: true);
-        // Waiting without a timeout also waits for the last output lines to reach the log.
-        _process.WaitForExit();
-        _process.Dispose();
-        _process = null;
+        if (_process != null)
+        {
+            if (!_process.HasExited) _process.Kill(entireProcessTree: true);
+            // Waiting without a timeout also waits for the last output lines to reach the log.
+            _process.WaitForExit();
+            _process.Dispose();
+            _process = null;
+        }
+        // The log is closed even when the kernel failed to start, so the next start can open it.
         _log?.Dispose();
         _log = null;
     }
