@@ -190,15 +190,22 @@ public static class ShareLinkParser
         }
 
         string host; int port = 443;
+        string hostPorts = "";
         // Port is optional for hysteria2. If it is missing or unparseable the port falls back to
-        // 443, and a bare trailing colon is dropped.
+        // 443, and a bare trailing colon is dropped. A port list such as "443,20000-30000" after
+        // the host gives the server ports, and its first port is the port.
         if (!SplitHostPort(body, out host, out port))
         {
             int trailingColon = body.LastIndexOf(':');
             if (trailingColon > 0 && body[(trailingColon + 1)..].Length == 0)
                 body = body[..trailingColon];
+            else if (trailingColon > 0 && body[(trailingColon + 1)..].IndexOfAny([',', '-']) >= 0)
+            {
+                hostPorts = body[(trailingColon + 1)..];
+                body = body[..trailingColon];
+            }
             host = body.Trim('[', ']');
-            port = 443;
+            port = int.TryParse(hostPorts.Split(',', '-')[0], out int first) && first > 0 ? first : 443;
         }
         if (string.IsNullOrWhiteSpace(host)) { error = "缺少服务器地址"; return false; }
 
@@ -223,7 +230,7 @@ public static class ShareLinkParser
             AllowInsecure = insecure,
             Alpn = Param(p, "alpn"),
             Obfs = obfs, ObfsPassword = obfsPw,
-            ServerPorts = NormalizePorts(Param(p, "mport", "ports")),
+            ServerPorts = NormalizePorts(Param(p, "mport", "ports") is { Length: > 0 } mport ? mport : hostPorts),
             PinSha256 = pin,
         };
         if (!string.IsNullOrEmpty(n.Obfs) && !n.Obfs.Equals("salamander", System.StringComparison.OrdinalIgnoreCase))

@@ -84,6 +84,14 @@ public class ShareLinkParserTests
     }
 
     [Fact]
+    public void Hysteria2_PortListAfterTheHost_GivesThePortAndTheRanges()
+    {
+        NodeItem n = Parse("hysteria2://secret@hy.example.com:8443,20000-30000/?sni=s.example.com");
+
+        Assert.Equal(("hy.example.com", 8443, "8443:8443,20000:30000"), (n.Address, n.Port, n.ServerPorts));
+    }
+
+    [Fact]
     public void Hysteria2_TakesThePasswordFromTheQuery_WhenTheLinkHasNoUser()
     {
         NodeItem n = Parse("hy2://hy.example.com:8443?auth=token");
