@@ -340,15 +340,15 @@ public static class ShareLinkParser
     }
 
     /// <summary>
-    /// Returns the first key whose value is a string or a number. Numbers are returned as their
-    /// JSON text, so "port": 443 and "port": "443" both work.
+    /// Returns the first key whose value is a non-empty string or a number. Numbers are returned as
+    /// their JSON text, so "port": 443 and "port": "443" both work.
     /// </summary>
     private static string Str(JsonElement r, params string[] keys)
     {
         foreach (string k in keys)
             if (r.TryGetProperty(k, out JsonElement e))
             {
-                if (e.ValueKind == JsonValueKind.String) return e.GetString() ?? "";
+                if (e.ValueKind == JsonValueKind.String && e.GetString() is { Length: > 0 } v) return v;
                 if (e.ValueKind == JsonValueKind.Number) return e.ToString();
             }
         return "";
