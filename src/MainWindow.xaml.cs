@@ -29,7 +29,9 @@ public partial class MainWindow : Window
 
     private void LstNodes_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
-        if (LstNodes.SelectedItem is not NodeItem node) return;
+        // Restoring the stored selection at start saves nothing, so a failed write can't keep the
+        // window from opening.
+        if (LstNodes.SelectedItem is not NodeItem node || node.Raw == _state.Selected) return;
         _state.Selected = node.Raw;
         Store.Save(_state);
     }

@@ -40,8 +40,8 @@ public static class Store
 
     public static void Save(AppState state)
     {
-        // Write failures are ignored, so settings can be lost without any notice.
+        // A write failure reaches the caller, so the user learns that the settings were not saved.
         try { System.IO.File.WriteAllText(Paths.StateFile, JsonSerializer.Serialize(state, Opt)); }
-        catch { }
+        catch (System.Exception ex) { throw new System.IO.IOException("设置保存失败：" + ex.Message, ex); }
     }
 }
