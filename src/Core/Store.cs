@@ -11,7 +11,7 @@ public sealed class AppState
 {
     public List<string> Nodes { get; set; } = new();
     public List<string> Subscriptions { get; set; } = new();
-    public int Mode { get; set; } = 1;
+    public int Mode { get; set; } = (int)RouteMode.Smart;
     public string? Selected { get; set; }
     public bool Dark { get; set; }
     public bool Mux { get; set; } = true;
