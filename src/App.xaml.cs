@@ -12,10 +12,10 @@ public partial class App : Application
     protected override void OnStartup(StartupEventArgs e)
     {
         base.OnStartup(e);
-        DispatcherUnhandledException += (_, ex) =>
+        DispatcherUnhandledException += (_, args) =>
         {
-            ex.Handled = true;
-            MessageBox.Show(ex.Exception.Message, "QuietTunnel", MessageBoxButton.OK, MessageBoxImage.Warning);
+            args.Handled = true;
+            MessageBox.Show(args.Exception.Message, "QuietTunnel", MessageBoxButton.OK, MessageBoxImage.Warning);
         };
         new MainWindow().Show();
     }
