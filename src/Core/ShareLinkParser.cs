@@ -215,10 +215,6 @@ public static class ShareLinkParser
         if (string.IsNullOrEmpty(password)) password = Param(p, "password", "auth", "pwd");
         if (string.IsNullOrEmpty(name)) name = $"{host}:{port}";
         string sni = Param(p, "sni", "peer");
-        string obfs = Param(p, "obfs");
-        string obfsPw = Param(p, "obfs-password", "obfsPassword", "op");
-        bool insecure = Param(p, "insecure") == "1" || Param(p, "insecure") == "true" || Param(p, "insecure") == "True";
-        string pin = Param(p, "pinSHA256", "pinsha256", "pcs");
 
         var n = new NodeItem
         {
@@ -227,22 +223,20 @@ public static class ShareLinkParser
             Protocol = ProtocolKind.Hysteria2,
             Password = password, Network = "quic", Security = "tls",
             Sni = string.IsNullOrEmpty(sni) ? host : sni,
-            AllowInsecure = insecure,
+            AllowInsecure = Param(p, "insecure") == "1" || Param(p, "insecure") == "true" || Param(p, "insecure") == "True",
             Alpn = Param(p, "alpn"),
-            Obfs = obfs, ObfsPassword = obfsPw,
+            Obfs = Param(p, "obfs"), ObfsPassword = Param(p, "obfs-password", "obfsPassword", "op"),
             ServerPorts = NormalizePorts(Param(p, "mport", "ports") is { Length: > 0 } mport ? mport : hostPorts),
-            PinSha256 = pin,
+            PinSha256 = Param(p, "pinSHA256", "pinsha256", "pcs"),
         };
         if (!string.IsNullOrEmpty(n.Obfs) && !n.Obfs.Equals("salamander", System.StringComparison.OrdinalIgnoreCase))
         { error = "不支持的混淆方式 " + n.Obfs; return false; }
 
         // 带宽提示（可选）
-        string up = Param(p, "upmbps", "up", "up_mbps");
-        string dn = Param(p, "downmbps", "down", "down_mbps");
         // Missing, non-numeric or non-positive values become 0, which the config builder treats as
         // "not set".
-        n.UpMbps = ParseInt(up);
-        n.DownMbps = ParseInt(dn);
+        n.UpMbps = ParseInt(Param(p, "upmbps", "up", "up_mbps"));
+        n.DownMbps = ParseInt(Param(p, "downmbps", "down", "down_mbps"));
 
         node = n;
         return true;
