@@ -121,7 +121,6 @@ public static class SingBoxConfigBuilder
             if (setTags.Count > 0)
                 rules.Add(new JsonObject { ["rule_set"] = setTags.DeepClone(), ["outbound"] = "direct" });
 
-            var geoipTags = new JsonArray();
             string geoip = System.IO.Path.Combine(Paths.SrsDir, "geoip-cn.srs");
             if (System.IO.File.Exists(geoip))
             {
@@ -129,8 +128,7 @@ public static class SingBoxConfigBuilder
                 {
                     ["type"] = "local", ["tag"] = "geoip-cn", ["format"] = "binary", ["path"] = geoip
                 });
-                geoipTags.Add("geoip-cn");
-                rules.Add(new JsonObject { ["rule_set"] = geoipTags, ["outbound"] = "direct" });
+                rules.Add(new JsonObject { ["rule_set"] = new JsonArray("geoip-cn"), ["outbound"] = "direct" });
             }
             // rule_set is written only when at least one file was found. Otherwise Smart mode
             // behaves like sending everything through the proxy.
